@@ -19,7 +19,7 @@ internal class MWWebServiceHandlerFactory : MWHandlerFactory
 		// Resolving the help page first means its mapping line precedes the service's own line on
 		// the first request.
 		ResolveWsdlHelpPage(context); 
-		return WebServiceParser.GetCompiledType(path, context);
+		return WebServiceParser.GetCompiledType(url, context);
 	}
 		
 	private void ResolveWsdlHelpPage (HttpContext context)
