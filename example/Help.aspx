@@ -1,0 +1,2 @@
+<%@ Page Language="C#" %>
+<html><body>Web service help</body></html>

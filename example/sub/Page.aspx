@@ -1,0 +1,2 @@
+<%@ Page Language="C#" %>
+<html><body>Sub page</body></html>
