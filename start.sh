@@ -9,6 +9,7 @@ FCGI_PORT=${FCGI_PORT:-9000}
 site=$(realpath "${1:-example}")
 shift || true
 run=$(mktemp -d)
+trap 'rm -rf "$run"' EXIT
 
 dotnet build BackEnd.csproj -nologo -v q --artifacts-path "$run/build" >&2
 apps="/:$site"
