@@ -3,22 +3,24 @@
 # fastcgi-mono-server4 on 127.0.0.1:FCGI_PORT, in the foreground until stopped.
 # Usage: ./start.sh [SITE_DIR] [/VPATH:DIR ...]   (SITE_DIR, default example/, is served at /)
 set -eu
-cd "$(dirname "$0")"
 HTTP_PORT=${HTTP_PORT:-8080}
 FCGI_PORT=${FCGI_PORT:-9000}
-site=$(realpath "${1:-example}")
+site=$(realpath "${1:-$(dirname "$0")/example}")
 shift || true
+dirs=("$site")
+apps="/:$site"
+for app in "$@"; do
+	dirs+=("$(realpath "${app#*:}")")
+	apps="$apps,${app%%:*}:${dirs[-1]}"
+done
+cd "$(dirname "$0")"
 run=$(mktemp -d)
 trap 'rm -rf "$run"' EXIT
 
 dotnet build BackEnd.csproj -nologo -v q --artifacts-path "$run/build" >&2
-apps="/:$site"
-for dir in "$site" "${@#*:}"; do
+for dir in "${dirs[@]}"; do
 	mkdir -p "$dir/bin"
 	cp "$run/build/bin/BackEnd/debug/BackEnd.dll" "$dir/bin/"
-done
-for app in "$@"; do
-	apps="$apps,${app%%:*}:$(realpath "${app#*:}")"
 done
 
 cat > "$run/nginx.conf" <<CONF
