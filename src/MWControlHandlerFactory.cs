@@ -2,7 +2,7 @@ using System;
 using System.Web;
 
 //
-// This is our custom page handler factory, that's really hacked
+// This is our custom user control handler factory, that's really hacked
 // heavily, yet unsupported yet.
 //
 internal class MWControlHandlerFactory : MWHandlerFactory
@@ -10,19 +10,19 @@ internal class MWControlHandlerFactory : MWHandlerFactory
 	public override Type GetType(HttpContext context, string url, string path)
 	{
 		System.Web.UI.Page page = new System.Web.UI.Page();
-		Type urlPath = null, upcType = null;
+		Type urlPathType = null, userControlParserType = null;
 		System.Reflection.MethodInfo combine = null;
 		System.Reflection.MethodInfo getCompiledUserControlType = null;
 
 		try
 		{
 			// These internal ASP.NET members may not exist or be reachable; any failure leaves the
-			// delegates null and falls back to LoadControl.
-			urlPath = page.GetType().Assembly.GetType("System.Web.Util.UrlPath");
-			combine = urlPath.GetMethod("Combine", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+			// methods null and falls back to LoadControl.
+			urlPathType = page.GetType().Assembly.GetType("System.Web.Util.UrlPath");
+			combine = urlPathType.GetMethod("Combine", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
 
-			upcType = page.GetType().Assembly.GetType("System.Web.UI.UserControlParser");
-			getCompiledUserControlType = upcType.GetMethod("GetCompiledUserControlType", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+			userControlParserType = page.GetType().Assembly.GetType("System.Web.UI.UserControlParser");
+			getCompiledUserControlType = userControlParserType.GetMethod("GetCompiledUserControlType", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
 		}
 		catch
 		{
