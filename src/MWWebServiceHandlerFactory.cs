@@ -25,10 +25,10 @@ internal class MWWebServiceHandlerFactory : MWHandlerFactory
 	private void ResolveWsdlHelpPage (HttpContext context)
 	{
 		if (!wsdlHelpPageResolved) {
-			string lf = Path.Combine (HttpRuntime.AppDomainAppPath, "web.config");
-			if (File.Exists (lf))
+			string webConfig = Path.Combine (HttpRuntime.AppDomainAppPath, "web.config");
+			if (File.Exists (webConfig))
 			{
-				ResolveWsdlHelpFromWebConfig (context, lf);
+				ResolveWsdlHelpFromWebConfig (context, webConfig);
 			}
 			// The application's web.config takes precedence; machine.config is consulted only if
 			// that did not register a page.
@@ -47,13 +47,13 @@ internal class MWWebServiceHandlerFactory : MWHandlerFactory
 		doc.XmlResolver = null;
 		doc.Load(file);
 		
-		XmlNode configMode = doc.SelectSingleNode ("configuration/system.web/webServices/wsdlHelpGenerator");
-		if (configMode == null)
+		XmlNode helpGenerator = doc.SelectSingleNode ("configuration/system.web/webServices/wsdlHelpGenerator");
+		if (helpGenerator == null)
 		{
 			return null;
 		}
 		
-		XmlNode href = configMode.Attributes.GetNamedItem ("href");
+		XmlNode href = helpGenerator.Attributes.GetNamedItem ("href");
 		if (href == null)
 		{
 			return null;
@@ -87,9 +87,9 @@ internal class MWWebServiceHandlerFactory : MWHandlerFactory
 		// Only the file name is kept, so the help page is mapped at the site root, e.g.
 		// "/DefaultWsdlHelpGenerator.aspx".
 		string vpath = "/" + Path.GetFileName (wsdlpath);
-		Type wht = PageParser.GetCompiledPageInstance (vpath, wsdlpath, context).GetType();
+		Type helpPageType = PageParser.GetCompiledPageInstance (vpath, wsdlpath, context).GetType();
 		// makeRelative is false because vpath is already rooted and holds no application path.
-		MapUrlToType (wht, context, vpath, false);
+		MapUrlToType (helpPageType, context, vpath, false);
 		wsdlHelpPageResolved = true;
 	}
 
@@ -117,12 +117,12 @@ internal class MWWebServiceHandlerFactory : MWHandlerFactory
 		}
 		
 		string vpath = "/" + Path.GetFileName (wsdlpath);
-		Type wht = PageParser.GetCompiledPageInstance (vpath, wsdlpath, context).GetType();
-		MapUrlToType (wht, context, vpath, false);
+		Type helpPageType = PageParser.GetCompiledPageInstance (vpath, wsdlpath, context).GetType();
+		MapUrlToType (helpPageType, context, vpath, false);
 		wsdlHelpPageResolved = true;
 	}
 	//
-	// We used the registry and not Enviroemnt.GetFolderPath (SpecialFolder.ProgramFiles)
+	// We used the registry and not Environment.GetFolderPath (SpecialFolder.ProgramFiles)
 	// since we are running on linux and Environment.GetFolderPath cannot be used.
 	// Also, we shouldnt be checking install dirs of the compiler to know where the default
 	// GH dir is since the user may have changed it after install.
@@ -146,7 +146,7 @@ internal class MWWebServiceHandlerFactory : MWHandlerFactory
             RegistryKey base_key = Registry.LocalMachine.OpenSubKey("Software").OpenSubKey("Daltedor").OpenSubKey("Visual MainWin");
             string[] subkeys = base_key.GetSubKeyNames();
             // Sorting and scanning backwards picks the last subkey starting with a digit by
-            // ordinal string order, not numeric order.
+            // string order, not numeric order.
             Array.Sort(subkeys);
             for (int i = subkeys.Length - 1; i >= 0; --i)
             {
