@@ -1,9 +1,6 @@
 using System;
 using System.Web;
-using System.Web.UI;
 using System.IO;
-using System.Reflection;
-using Microsoft.Win32;
 
 /// <summary>
 /// Subclasses only resolve the compiled type for a request; this base records it in assemblies.xml
