@@ -36,7 +36,7 @@ internal class MWPageHandlerFactory : MWHandlerFactory
 				cache = compileAndGetParserCacheItem.Invoke(parser, new object[] {url,path,context});
 				// The cache item's private "type" field holds the compiled page type without
 				// creating a page.
-				return (Type)(typeField.GetValue(cache));
+				return (Type)typeField.GetValue(cache);
 			}
 		}
 		catch(System.FieldAccessException)
